@@ -1,11 +1,11 @@
 using AlgoFoundation;
 using AlgoIssiIs25;
 using AlgoApi;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 using System;
 using System.Collections.Generic;
-using AlgoEvroliaBase;
-using AlgoEvroliaBase.StdOperations;
+using AlgoDioBase;
+using AlgoDioBase.StdOperations;
 using System.Collections.ObjectModel;
 using Newtonsoft.Json;
 using ViperExceptions;
@@ -326,7 +326,7 @@ namespace AlgoIssiIs25xPxxD
     [Serializable]
     public class AlgoIs25xPxxDClearNonVolatileRegisters : IRun
     {
-        protected static readonly AlbeRo.Logger.FENBENOLogger Logger = AlbeRo.Logger.FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
 
         private IAlgoFpgaV04 _api;
         private AlgoIs25AlgorithmSettings _parms;
