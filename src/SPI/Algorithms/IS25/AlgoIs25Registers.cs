@@ -150,7 +150,7 @@ namespace AlgoIssiIs25
         // Index 0 is the lowest address; the 4 KB sectors sit at the bottom, or at the top
         public static uint PpbAddress(long index, long bytes, bool topSectors)
         {
-            long blocks = (bytes - 0x20000) / 0x10000;
+            long blocks = PpbRegistersCount(bytes) - 32;
             if (topSectors)
             {
                 return (uint)(index < blocks ? index * 0x10000 : blocks * 0x10000 + (index - blocks) * 0x1000);
@@ -198,10 +198,8 @@ namespace AlgoIssiIs25
             }
             List<long> protectedIndexes = ReadProtectedPpbs();
             _parms.PpbSettingsAfterProgramming = string.Concat(protectedIndexes.Select(index => index + ", "));
-            if (!ReadFlow && _indexes.Except(protectedIndexes).Any())
-            {
-                throw new ViperException(ErrorCodes.VerificationFailed, $"Failed to Program PPB {_indexes.Except(protectedIndexes).First()}");
-            }
+            long[] unprotected = ReadFlow ? new long[0] : _indexes.Except(protectedIndexes).ToArray();
+            if (unprotected.Length > 0) { throw new ViperException(ErrorCodes.VerificationFailed, $"Failed to Program PPB {unprotected[0]}"); }
         }
     }
 
