@@ -143,6 +143,31 @@ public class DriverTests
         Assert.Equal(new byte[] { 0x55, 0x00 }, new[] { algo.Parameters.ReadRegisterBeforeProgramming, algo.Parameters.ExtReadRegisterBeforeProgramming });
         algo.PowerDown.Run();
         Assert.Equal(ErrorCodes.FailedToReadFromFlash, Assert.Throws<ViperException>(() => algo.PreRegionOperations[4].Run()).ErrorCode);
+
+        algo.PowerUp.Run();
+        var clear = new AlgoIs25xPxxDClearNonVolatileRegisters(new ExtReadFailsOnce(algo.FpgaApi), algo.Parameters);
+        Assert.StartsWith("Failed to Read Ext Read Register", Assert.Throws<ViperException>(clear.Run).Message);
+    }
+
+    // The chip in the socket, but the first read of the extended read register fails
+    private class ExtReadFailsOnce : IAlgoFpgaV04
+    {
+        private readonly IAlgoFpgaV04 _chip;
+        private bool _failed;
+
+        public ExtReadFailsOnce(IAlgoFpgaV04 chip) { _chip = chip; }
+
+        public spiApiResponse ReadDataFifo(SQspiCommandParameters cmd, uint address, int length, int count, out byte[] data)
+        {
+            spiApiResponse response = _chip.ReadDataFifo(cmd, address, length, count, out data);
+            if (cmd.Opcode != 0x81 || _failed) { return response; }
+            _failed = true;
+            return new spiApiResponse { Fail = true, ResponseString = "no answer" };
+        }
+
+        public spiApiResponse WriteCmdFifoData(SQspiCommandParameters cmd, uint address, byte[] data, bool writeEnable, bool waitReady) => _chip.WriteCmdFifoData(cmd, address, data, writeEnable, waitReady);
+        public spiApiResponse PowerUp(VoltageLevel ioVoltage) => _chip.PowerUp(ioVoltage);
+        public spiApiResponse PowerDown() => _chip.PowerDown();
     }
 
     [Fact]
@@ -213,9 +238,9 @@ public class DriverTests
 
     [Theory]
     [InlineData(0, 3, "ID Check,Read Unique ID,Check Information Row Protection,Clear Status Register,Clear Read and Extended Read Registers,Clear Bank Address Register,Clear PPB,Erase,EraseVerify,Prepare,Program")]
-    [InlineData(1, 4, "ID Check,Read Unique ID,Blank,Erase,EraseVerify,Program")]
-    [InlineData(1, 1, "ID Check,Read Unique ID,Erase,Program")]
-    [InlineData(1, 2, "ID Check,Read Unique ID,EraseVerify,Program")]
+    [InlineData(1, 4, "ID Check,Read Unique ID,Blank,Erase,EraseVerify,Verify")]
+    [InlineData(1, 1, "ID Check,Read Unique ID,Erase,Verify")]
+    [InlineData(1, 2, "ID Check,Read Unique ID,EraseVerify,Verify")]
     public void JobFlowQueue_FollowsJobProcessAndJobBce(int jobProcess, int jobBce, string steps)
     {
         AlgoIs25 algo = Load("IS25LP128F-QBLE", Image(0, 256), $"JobProcessEnum={jobProcess}", $"JobBceProcessEnum={jobBce}");

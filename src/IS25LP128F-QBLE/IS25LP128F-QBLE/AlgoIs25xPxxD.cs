@@ -377,7 +377,7 @@ namespace AlgoIssiIs25xPxxD
                             queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
                             break;
                         case JobOperation.Verify:
-                            queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, enabledRegions));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, enabledRegions));
                             break;
                     }
                 }

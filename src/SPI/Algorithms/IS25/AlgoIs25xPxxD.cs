@@ -363,6 +363,7 @@ namespace AlgoIssiIs25xPxxD
             cmdParameters = new SQspiCommandParameters("Read Ext Read Register", 0x81, 1, 1, 1, 0, 0, 0);
             response = _api.ReadDataFifo(cmdParameters, 0, 1, 1, out bytes);
             _parms.ExtReadRegisterBeforeProgramming = bytes[0];
+            if (response.Fail) { throw new ViperException(ErrorCodes.FailedToReadFromFlash, "Failed to Read Ext Read Register - " + response.ResponseString); }
 
             // Clear
             cmdParameters = new SQspiCommandParameters("Write Read Register", 0x65, 1, 1, 1, 0, 0, 0, 5, 6, 0xFFFFFFFE, 0, 0xFFFFFFFF);
