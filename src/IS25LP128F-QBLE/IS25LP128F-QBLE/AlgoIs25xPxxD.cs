@@ -273,7 +273,7 @@ namespace AlgoIssiIs25xPxxD
             string passwordProtectedString = Parameters.PasswordProtected;
             string aspRegBeforeProgRegString = FpgaApi.CreateStringFromBuffer("", Parameters.AspRegBeforeProgramming);
             string aspRegAfterProgRegString = FpgaApi.CreateStringFromBuffer("", Parameters.AspRegAfterProgramming);
-            string ppbSettingsAfterProgramming = ((AlgoIs25AlgorithmSettings)Parameters).PpbSettingsAfterProgramming;
+            string ppbSettingsAfterProgramming = Parameters.PpbSettingsAfterProgramming;
             string programmedBytesString = Parameters.ProgrammedBytes.ToString("X8");
 
             var results = new
@@ -323,7 +323,7 @@ namespace AlgoIssiIs25xPxxD
             Parameters.PasswordProtected = "Password is NOT Protected";
             Array.Clear(Parameters.AspRegBeforeProgramming, 0, Parameters.AspRegBeforeProgramming.Length);
             Array.Clear(Parameters.AspRegAfterProgramming, 0, Parameters.AspRegAfterProgramming.Length);
-            ((AlgoIs25AlgorithmSettings)Parameters).PpbSettingsAfterProgramming = "NOT ENABLED";
+            Parameters.PpbSettingsAfterProgramming = "NOT ENABLED";
             Parameters.ProgrammedBytes = 0x00;
             Parameters.Failures = "None";
 
@@ -337,14 +337,14 @@ namespace AlgoIssiIs25xPxxD
             var operationChoice = Convert.ToInt32(JobProcessEnum);
             if (type == ExecutionFlowType.JobFlow)
             {
-                ((AlgoIs25AlgorithmSettings)Parameters).JobOperation = operationChoice == 0 ?
+                Parameters.JobOperation = operationChoice == 0 ?
                     JobOperation.Program : JobOperation.Verify;
 
                 //queue the precondition operations
                 queue.Enqueue(new DriverOperation(DriverOperationType.IssueOperation, PreRegionOperations[0], null));
                 queue.Enqueue(new DriverOperation(DriverOperationType.IssueOperation, PreRegionOperations[1], null));
 
-                if (((AlgoIs25AlgorithmSettings)Parameters).JobOperation == JobOperation.Program)
+                if (Parameters.JobOperation == JobOperation.Program)
                 {
                     queue.Enqueue(new DriverOperation(DriverOperationType.IssueOperation, PreRegionOperations[2],
                         null));
@@ -370,7 +370,7 @@ namespace AlgoIssiIs25xPxxD
 
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    switch (((AlgoIs25AlgorithmSettings)Parameters).JobOperation)
+                    switch (Parameters.JobOperation)
                     {
                         case JobOperation.Program:
                             queue.Enqueue(new DriverOperation(DriverOperationType.Prepare, null, enabledRegions));
@@ -384,7 +384,7 @@ namespace AlgoIssiIs25xPxxD
             }
             else if (type == ExecutionFlowType.ReadFlow)
             {
-                ((AlgoIs25AlgorithmSettings)Parameters).JobOperation = JobOperation.Read;
+                Parameters.JobOperation = JobOperation.Read;
 
                 queue.Enqueue(new DriverOperation(DriverOperationType.IssueOperation, PreRegionOperations[0], null));
                 if (enabledRegions != null && enabledRegions.Length > 0)
