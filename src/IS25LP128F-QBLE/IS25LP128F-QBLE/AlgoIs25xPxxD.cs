@@ -168,12 +168,12 @@ namespace AlgoIssiIs25xPxxD
             PartNames = CreatePartNamesListFromPartNamesString(PartNamesString);
             FpgaApiV04 = FpgaApi as AlgoFpgaApiv04;
 
-            var QspiReadDual = new SQspiCommandParameters("Read Dual", 0x3C, 1, 1, 2, 4, 0, 8);
-            var QspiReadQuad = new SQspiCommandParameters("Read Quad", 0x6C, 1, 1, 4, 4, 0, 8);
+            var qspiReadDual = new SQspiCommandParameters("Read Dual", 0x3C, 1, 1, 2, 4, 0, 8);
+            var qspiReadQuad = new SQspiCommandParameters("Read Quad", 0x6C, 1, 1, 4, 4, 0, 8);
             var qspiProgramPages = new SQspiCommandParameters("Page Programming Quad", 0x34, 1, 1, 4, 4, 0, 0, 5, 6, 0xFC, 0x00, 0xFF);
 
-            var QspiInformationRowPages = new SQspiCommandParameters("Verify Information Row", 0x68, 1, 1, 1, 3, 0, 8);
-            var qspiInformationRowPages = new SQspiCommandParameters("Write Information Row", 0x62, 1, 1, 1, 3, 0, 0, 5, 6, 0xFC, 0x00, 0xFF);
+            var qspiReadInformationRow = new SQspiCommandParameters("Verify Information Row", 0x68, 1, 1, 1, 3, 0, 8);
+            var qspiWriteInformationRow = new SQspiCommandParameters("Write Information Row", 0x62, 1, 1, 1, 3, 0, 0, 5, 6, 0xFC, 0x00, 0xFF);
 
             Parameters = new AlgoIs25AlgorithmSettings(this)
             {
@@ -204,25 +204,25 @@ namespace AlgoIssiIs25xPxxD
 
             IDictionary<string, string> enabledParameters = new Dictionary<string, string>();
             FlashCrc32 = new FlashOperationCrc32("Flash", NumUserPages, enabledParameters, FpgaApiV04, Parameters,
-                QspiReadDual, QspiReadQuad, qspiProgramPages);
+                qspiReadDual, qspiReadQuad, qspiProgramPages);
             MemoryRegions.Add(FlashCrc32);
 
             IDictionary<string, string> infoRowEnabledParameters = new Dictionary<string, string>();
             InformationRow1 = new AlgoIs25InformationRow("Information Row 1", 0x1,
                 infoRowEnabledParameters, FpgaApiV04, Parameters,
-                QspiInformationRowPages, qspiInformationRowPages, 0x00);
+                qspiReadInformationRow, qspiWriteInformationRow, 0x00);
             MemoryRegions.Add(InformationRow1);
             InformationRow2 = new AlgoIs25InformationRow("Information Row 2", 0x1,
                 infoRowEnabledParameters, FpgaApiV04, Parameters,
-                QspiInformationRowPages, qspiInformationRowPages, 0x10);
+                qspiReadInformationRow, qspiWriteInformationRow, 0x10);
             MemoryRegions.Add(InformationRow2);
             InformationRow3 = new AlgoIs25InformationRow("Information Row 3", 0x1,
                 infoRowEnabledParameters, FpgaApiV04, Parameters,
-                QspiInformationRowPages, qspiInformationRowPages, 0x20);
+                qspiReadInformationRow, qspiWriteInformationRow, 0x20);
             MemoryRegions.Add(InformationRow3);
             InformationRow4 = new AlgoIs25InformationRow("Information Row 4", 0x1,
                 infoRowEnabledParameters, FpgaApiV04, Parameters,
-                QspiInformationRowPages, qspiInformationRowPages, 0x30);
+                qspiReadInformationRow, qspiWriteInformationRow, 0x30);
             MemoryRegions.Add(InformationRow4);
 
             //Add Operation
@@ -358,14 +358,14 @@ namespace AlgoIssiIs25xPxxD
                         null));
                 }
 
-                var operation = Convert.ToInt32(JobBceProcessEnum);
-                if (operation == 4)
+                var bceChoice = Convert.ToInt32(JobBceProcessEnum);
+                if (bceChoice == 4)
                     queue.Enqueue(new DriverOperation(DriverOperationType.Blank, null, enabledRegions));
 
-                if (operation == 4 || operation == 3 || operation == 1)
+                if (bceChoice == 4 || bceChoice == 3 || bceChoice == 1)
                     queue.Enqueue(new DriverOperation(DriverOperationType.Erase, EraseOperation, null));
 
-                if (operation == 4 || operation == 3 || operation == 2)
+                if (bceChoice == 4 || bceChoice == 3 || bceChoice == 2)
                     queue.Enqueue(new DriverOperation(DriverOperationType.EraseVerify, null, enabledRegions));
 
                 if (enabledRegions != null && enabledRegions.Length > 0)

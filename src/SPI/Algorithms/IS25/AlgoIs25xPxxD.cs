@@ -184,10 +184,10 @@ namespace AlgoIssiIs25xPxxD
 
         public override string CollectDeviceInfo()
         {
-            string jobProcTrimmedStr = $"{DutId:X2}";
-            string blankCheckTrimmedStr = $"{Parameters.ChipId[0]:X2}";
-            string uidTrimmedStr = $"{Parameters.ChipId[1]:X2} {Parameters.ChipId[2]:X2}";
-            string chipIdTrimmedStr = FpgaApi.CreateStringFromBuffer("", Parameters.UniqueId);
+            string dutIdTrimmedStr = $"{DutId:X2}";
+            string chipIdTrimmedStr = $"{Parameters.ChipId[0]:X2}";
+            string mfgDevTrimmedStr = $"{Parameters.ChipId[1]:X2} {Parameters.ChipId[2]:X2}";
+            string uniqueIdTrimmedStr = FpgaApi.CreateStringFromBuffer("", Parameters.UniqueId);
             string statusRegisterBeforeProgramming = FpgaApi.CreateStringFromBuffer("", new byte[] { Parameters.StatusRegisterBeforeProgramming[0] });
             string statusRegisterAfterProgramming = FpgaApi.CreateStringFromBuffer("", new byte[] { Parameters.StatusRegisterAfterProgramming[0] });
             string functionRegisterBeforeProgramming = FpgaApi.CreateStringFromBuffer("", new byte[] { Parameters.FunctionRegisterBeforeProgramming });
@@ -202,10 +202,10 @@ namespace AlgoIssiIs25xPxxD
 
             var deviceInfo = new
             {
-                JobId = jobProcTrimmedStr.TrimEnd(' '),
-                ChipId = blankCheckTrimmedStr.TrimEnd(' '),
-                Uid = uidTrimmedStr.TrimEnd(' '),
-                UniqueId = chipIdTrimmedStr.TrimEnd(' '),
+                JobId = dutIdTrimmedStr.TrimEnd(' '),
+                ChipId = chipIdTrimmedStr.TrimEnd(' '),
+                Uid = mfgDevTrimmedStr.TrimEnd(' '),
+                UniqueId = uniqueIdTrimmedStr.TrimEnd(' '),
                 StatusRegisterBeforeProgramming = statusRegisterBeforeProgramming.TrimEnd(' '),
                 StatusRegisterAfterProgramming = statusRegisterAfterProgramming.TrimEnd(' '),
                 FunctionRegisterBeforeProgramming = functionRegisterBeforeProgramming.TrimEnd(' '),

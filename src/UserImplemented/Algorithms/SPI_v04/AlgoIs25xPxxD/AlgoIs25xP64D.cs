@@ -82,11 +82,11 @@ namespace AlgoIssiIs25xPxxD
                 "\r\n\r\nAdvanced Sector/Block Protection Register\r\n  Bit        Name                                       Settings:    \r\n  15         Top Bottom Selection                       0: High Address (OTP), 1: Low Address (Default)\r\n 14-3        Reserved - will read as 1\r\n   2         Password Protection Mode Lock              0: Enabled (OTP), 1: Disabled (Default)\r\n   1         Persistent Protection Mode Lock            0: Enabled (OTP), 1: Disabled (Default)\r\n   0         Reserved - will read as 1" +
                 "\r\n\r\nPassword Register\r\n  Bit        Name                                       Settings:    \r\n  63-0       PSWD - 64 bit hidden password              64-bit Password (OTP)" +
                 "\r\n\r\nPPB Register Register\r\n  Bit        Name                                       Settings:    \r\n  7-0        Protect Read or Program per sector         00 = Protects sector addressed by RDPPB/PGPPB command from program or erase operations\r\n                                                        FF = Not protecting addressed by RDPPB/PGPPB command sector from program or erase operations (Default)";
-            long PpbRegisters = AlgoIs25PPBSettings.PpbRegistersCount(PageSize * NumUserPages);
+            long numPpbRegisters = AlgoIs25PPBSettings.PpbRegistersCount(PageSize * NumUserPages);
             FootNotes +=
                 "\r\n\r\nSoftware Write Protection:\r\n    The device provides two kinds of software write protection, Block Protection bits (BP3, BP2, BP1, BP0)\r\n    and Advanced Sector/Block Protection (ASP). When Block Protection is enabled (i.e., any BP3-0 are set to “1”),\r\n    Advanced Sector/Block Protection (ASP) can still be used to protect sectors/blocks not protected by the Block Protection scheme.\r\n    \r\n    Warning: ASP and Block Protection should not be used concurrently. Use one or the other, but not both.\r\n    In the case that both ASP and Block Protection are used on the same sector/block the logical OR of ASP and Block Protection is used." +
                 "\r\n\r\nAdvanced Sector Protection:\r\n    There can only be one protection mode lock chosen. An attempt to program in both modes results in programming failure and the operation will abort.\r\n\r\n    In the devices default state a Persistent Protection bit register is assigned to each 4KB sector in the BOTTOM 128KB's of memory\r\n    and to each 64KB block in the remaining memory. However if the TBPARM bit is set to 0 then a Persistent Protection bit register is assigned\r\n    to each 4KB sector in the TOP 128KB's of memory and to each 64KB block in the remaining memory\r\n\r\n    PPB registers default to 0xFF\r\n    Setting the PPB register of a sector/block to 0x00 will protect the data in that sector/block from modification." +
-                "\r\n    This device has " + PpbRegisters + " PPB registers, indexed 0 - " + (PpbRegisters - 1) + "" +
+                "\r\n    This device has " + numPpbRegisters + " PPB registers, indexed 0 - " + (numPpbRegisters - 1) +
                 "\r\n\r\n    To set a single PPB register, enter its index" +
                 "\r\n    Example: To set PPB at index 13, enter 13" +
                 "\r\n\r\n    To set a range of PPB registers, separate the low and high register indexes with a hyphen" +
@@ -202,10 +202,10 @@ namespace AlgoIssiIs25xPxxD
             var dutId = $"{DutId:X2}";
             var chipId1 = $"{Parameters.ChipId[0]:X2}";
             var chipId2 = $"{Parameters.ChipId[1]:X2} {Parameters.ChipId[2]:X2}";
-            var uniqueIdauto = FpgaApi.CreateStringFromBuffer("", Parameters.UniqueId);
+            var uniqueId = FpgaApi.CreateStringFromBuffer("", Parameters.UniqueId);
             // automotive read function/status registers
-            var StatusRegisterBeforeReprogramming = FpgaApi.CreateStringFromBuffer("", new[] { Parameters.StatusRegisterBeforeProgramming[0] });
-            var StatusRegisterAfterReprogramming = FpgaApi.CreateStringFromBuffer("", new[] { Parameters.StatusRegisterAfterProgramming[0] });
+            var statusRegisterBeforeProgramming = FpgaApi.CreateStringFromBuffer("", new[] { Parameters.StatusRegisterBeforeProgramming[0] });
+            var statusRegisterAfterProgramming = FpgaApi.CreateStringFromBuffer("", new[] { Parameters.StatusRegisterAfterProgramming[0] });
             var functionRegisterBeforeProgramming = FpgaApi.CreateStringFromBuffer("", new[] { Parameters.FunctionRegisterBeforeProgramming });
             var functionRegisterAfterProgramming = FpgaApi.CreateStringFromBuffer("", new[] { Parameters.FunctionRegisterAfterProgramming });
 
@@ -234,10 +234,10 @@ namespace AlgoIssiIs25xPxxD
                     dutId.TrimEnd(' '),
                     chipId1.TrimEnd(' '),
                     chipId2.TrimEnd(' '),
-                    uniqueIdauto.TrimEnd(' '),
+                    uniqueId.TrimEnd(' '),
                     //FunctionStatus
-                    StatusRegisterBeforeReprogramming.TrimEnd(' '),
-                    StatusRegisterAfterReprogramming.TrimEnd(' '),
+                    statusRegisterBeforeProgramming.TrimEnd(' '),
+                    statusRegisterAfterProgramming.TrimEnd(' '),
                     functionRegisterBeforeProgramming.TrimEnd(' '),
                     functionRegisterAfterProgramming.TrimEnd(' '),
                     readRegisterBeforeProgramming.TrimEnd(' '),
@@ -254,14 +254,14 @@ namespace AlgoIssiIs25xPxxD
                     failures.TrimEnd(' ')
                 );
      
-            var ixd = new T03();
+            var options = new T03();
 
-            var resultAuto = new ST03<ST04<string, string, string, string, string, string, string, string, string, string, string, string, string, string, string, string, string, string, string, string>, T03>
-                                                            (allInfo, ixd);
-            var resultsvarAuto = JsonConvert.SerializeObject(resultAuto);
+            var result = new ST03<ST04<string, string, string, string, string, string, string, string, string, string, string, string, string, string, string, string, string, string, string, string>, T03>
+                                                            (allInfo, options);
+            var resultJson = JsonConvert.SerializeObject(result);
 
             // log in Json format
-            Logger.Info("{0}", resultsvarAuto);
+            Logger.Info("{0}", resultJson);
 
             //========= clear and reset properties after getting values, : this way the UI is updated every time after Test button is clicked
 
@@ -284,7 +284,7 @@ namespace AlgoIssiIs25xPxxD
             Parameters.ProgrammedBytes = 0;
             Parameters.Failures = "None";
 
-            return resultsvarAuto;
+            return resultJson;
         }
 
         //============================================================================================
