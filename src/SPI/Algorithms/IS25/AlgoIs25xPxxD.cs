@@ -169,7 +169,7 @@ namespace AlgoIssiIs25xPxxD
             PreRegionOperations.Add(new AlgoIs25IdCheckOperation(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoIs25ReadUniqueId(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoIs25CheckInfoRowProtection(FpgaApiV04, Parameters));
-            PreRegionOperations.Add(new AlgoIs25ClearStatusRegister(FpgaApiV04, Parameters, (byte)(StatusRegisterInitValue | 0x40)));
+            PreRegionOperations.Add(new AlgoIs25ClearStatusRegister(FpgaApiV04, Parameters, (byte)(StatusRegisterInitValue | (byte)Is25StatusRegisterBits.QE)));
             PreRegionOperations.Add(new AlgoIs25xPxxDClearNonVolatileRegisters(FpgaApiV04, Parameters));
 
 

@@ -118,11 +118,11 @@ namespace AlgoIssiIs25xPxxD
 
             FpgaApiV04                  = FpgaApi as AlgoFpgaApiv04;
 
-            var fastreaddual = new SQspiCommandParameters("Fast Read Dual", 59, 1, 1, 2, 3, 0, 8);
-            var fastreadquad = new SQspiCommandParameters("Fast Read Quad", 107, 1, 1, 4, 3, 0, 8);
-            var programcmdquad = new SQspiCommandParameters("Page Programming Quad", 56, 1, 1, 4, 3, 0, 0, 5, 6, 0xFC, 0x00, 0xFF);
-            var readinformationrowcmd = new SQspiCommandParameters("Verify Information Row", 104, 1, 1, 1, 3, 0, 8);
-            var programinformationrowcmd = new SQspiCommandParameters("Write Information Row", 98, 1, 1, 1, 3, 0, 0, 5, 6, 0xFC, 0x00, 0xFF);
+            var fastreaddual = new SQspiCommandParameters("Fast Read Dual", 0x3B, 1, 1, 2, 3, 0, 8);
+            var fastreadquad = new SQspiCommandParameters("Fast Read Quad", 0x6B, 1, 1, 4, 3, 0, 8);
+            var programcmdquad = new SQspiCommandParameters("Page Programming Quad", 0x38, 1, 1, 4, 3, 0, 0, 5, 6, 0xFC, 0x00, 0xFF);
+            var readinformationrowcmd = new SQspiCommandParameters("Verify Information Row", 0x68, 1, 1, 1, 3, 0, 8);
+            var programinformationrowcmd = new SQspiCommandParameters("Write Information Row", 0x62, 1, 1, 1, 3, 0, 0, 5, 6, 0xFC, 0x00, 0xFF);
 
             Parameters = new AlgoIs25AlgorithmSettings(this)
             {
@@ -175,7 +175,7 @@ namespace AlgoIssiIs25xPxxD
             PreRegionOperations.Add(new AlgoIs25IdCheckOperation(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoIs25ReadUniqueId(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoIs25CheckInfoRowProtection(FpgaApiV04, Parameters));
-            PreRegionOperations.Add(new AlgoIs25ClearStatusRegister(FpgaApiV04, Parameters, (byte)(StatusRegisterInitValue | 0x40)));
+            PreRegionOperations.Add(new AlgoIs25ClearStatusRegister(FpgaApiV04, Parameters, (byte)(StatusRegisterInitValue | (byte)Is25StatusRegisterBits.QE)));
             PreRegionOperations.Add(new AlgoIs25xPxxDClearNonVolatileRegisters(FpgaApiV04, Parameters, 0x00, 0xF0));
             PreRegionOperations.Add(new AlgoIs25ClearPpb(FpgaApiV04, Parameters, true));
 
