@@ -107,7 +107,7 @@ public class DriverTests
         RunFlow(algo, ExecutionFlowType.JobFlow);
 
         JToken report = JObject.Parse(algo.CollectDeviceInfo())["results"];
-        Assert.Equal("9D", report["Device_ID"]);
+        Assert.Equal("60 18", report["Device_ID"]);
         Assert.Equal(algo.FpgaApi.CreateStringFromBuffer("", ChipRead(algo, 0x4B, 16)).TrimEnd(), report["Unique_ID"]);
         Assert.Equal("40", report["Status_Register_After_Programming"]);
         Assert.Equal("0, 1, 2, 3, 40", report["PPB_Register_After_Programming"]);

@@ -279,8 +279,8 @@ namespace AlgoIssiIs25xPxxD
             var results = new
             {
                 Die_ID = dutString.TrimEnd(' '),
-                Device_ID = chipIdString.TrimEnd(' '),
-                Manufacturer_ID = mfgDevString.TrimEnd(' '),
+                Device_ID = mfgDevString.TrimEnd(' '),
+                Manufacturer_ID = chipIdString.TrimEnd(' '),
                 Unique_ID = uniqueIdString.TrimEnd(' '),
                 Status_Register_Before_Programming = statusRegisterBeforeProgRegString.TrimEnd(' '),
                 Status_Register_After_Programming = statusRegisterAfterProgRegString.TrimEnd(' '),
