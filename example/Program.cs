@@ -71,7 +71,8 @@ public static class Program
         foreach (string[] setting in settings.Select(setting => setting.Split('=', 2)))
         {
             IRun operation = algo.PostRegionOperations.FirstOrDefault(op => op.Name == setting[0]);
-            if (int.TryParse(setting[0], out int region)) { algo.MemoryRanges[region] = File.ReadAllBytes(setting[1]); }
+            if (setting.Length < 2) { errors.Add(new DriverValidationError(setting[0], "No value: give Name=value")); }
+            else if (int.TryParse(setting[0], out int region)) { algo.MemoryRanges[region] = File.ReadAllBytes(setting[1]); }
             else if (setting[0] == nameof(algo.JobProcessEnum)) { algo.JobProcessEnum = int.Parse(setting[1]); }
             else if (setting[0] == nameof(algo.JobBceProcessEnum)) { algo.JobBceProcessEnum = int.Parse(setting[1]); }
             else if (operation == null) { errors.Add(new DriverValidationError(setting[0], "No such operation")); }
